@@ -28,7 +28,7 @@ namespace PDFDokumenteAnalysieren
             var cfg = Form1.ConfigService.Load();
             // An older config may carry no dictionary, and the lookup below must not fail on null.
             if (cfg.UserGuids == null) cfg.UserGuids = new Dictionary<string, string>();
-            var sid = WindowsIdentity.GetCurrent()?.User?.Value;
+            string? sid; try { sid = WindowsIdentity.GetCurrent()?.User?.Value; } catch (NotImplementedException) { sid = null; }
             var user = Environment.UserName;
             var comp = Environment.MachineName;
 
@@ -75,7 +75,7 @@ namespace PDFDokumenteAnalysieren
             // nothing was booked.
             if (data == false)
             {
-                MessageBox.Show($"Es ist keine freie Lizenz verf�gbar.\nKeine Lizenz vorhanden.\nMaximale Anzahl gleichzeitiger Benutzer erreicht.", "Lizenzfehler",
+                MessageBox.Show($"Es ist keine freie Lizenz verfügbar.\nKeine Lizenz vorhanden.\nMaximale Anzahl gleichzeitiger Benutzer erreicht.", "Lizenzfehler",
                             MessageBoxButtons.OK, MessageBoxIcon.Error);
                 using var dlg = new frmSettings(); dlg.ShowDialog(); 
                 licenseManager.Close();
@@ -117,7 +117,7 @@ namespace PDFDokumenteAnalysieren
 
                 if (string.IsNullOrWhiteSpace(dir) || !int.TryParse(vorgangsId, out _))
                 {
-                    Console.WriteLine("Ung�ltige Argumente. Erwartet: -auto -vision|-text \"Pfad\" VorgangsId LoginId");
+                    Console.WriteLine("Ungültige Argumente. Erwartet: -auto -vision|-text \"Pfad\" VorgangsId LoginId");
                     // The seat was already booked, so it has to be released even when the
                     // arguments are rejected.
                     licenseManager.FreeLicense(license, user, comp, guid);
