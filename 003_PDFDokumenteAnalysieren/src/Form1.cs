@@ -27,6 +27,7 @@ namespace PDFDokumenteAnalysieren
         public Form1(string[] args)
         {
             Text = "PDF-Dokumente analysieren";
+            ClientSize = new System.Drawing.Size(700, 400);
             Button Add(string text, EventHandler click)
             {
                 var button = new Button { Text = text, AutoSize = true };

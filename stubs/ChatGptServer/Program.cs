@@ -17,7 +17,7 @@ app.MapPost("/v1/chat/completions", async (HttpRequest request) =>
     else
     {
         var text = ((string)content!).Trim();
-        reply = $"{text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length} Wörter, erste Zeile: {text.Split('\n')[0].Trim()}";
+        reply = $"{text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Length} Wörter, erste Zeile: {text.Split('\n')[0].Trim()}";
     }
     return Results.Json(new { @object = "chat.completion", choices = new[] { new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = "stop" } } });
 });
