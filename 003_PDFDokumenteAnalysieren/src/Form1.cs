@@ -44,7 +44,7 @@ namespace PDFDokumenteAnalysieren
                 }),
                 rbText, rbVision,
                 Add("Analysieren", async (s, e) => await AnalyzeFolderAsync()),
-                Add("Einstellungen", (s, e) => new frmSettings().ShowDialog(this)),
+                Add("Einstellungen", (s, e) => { using var dlg = new frmSettings(); dlg.ShowDialog(this); }),
             });
             Controls.AddRange(new Control[] { txtResult, txtFolder, bar });
         }
