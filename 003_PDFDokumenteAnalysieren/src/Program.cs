@@ -111,13 +111,14 @@ namespace PDFDokumenteAnalysieren
 
                 // The IDs are taken by position from the end of the list. For "-auto -text C:\in
                 // 42 7" (5 args), VorgangsId is "42" and FunktionsId is "7". With only 4 args,
-                // FunktionsId falls back to "1".
-                string vorgangsId = args.Length >= 4 ? args[args.Length - 2] : "";
+                // VorgangsId is the last one and FunktionsId falls back to "1".
+                string vorgangsId = args.Length >= 4 ? args[args.Length - (args.Length >= 5 ? 2 : 1)] : "";
                 string funktionsId = args.Length >= 5 ? args[args.Length - 1] : "1";
 
                 if (string.IsNullOrWhiteSpace(dir) || !int.TryParse(vorgangsId, out _))
                 {
                     Console.WriteLine("Ungültige Argumente. Erwartet: -auto -vision|-text \"Pfad\" VorgangsId LoginId");
+                    Environment.ExitCode = 1;
                     // The seat was already booked, so it has to be released even when the
                     // arguments are rejected.
                     licenseManager.FreeLicense(license, user, comp, guid);
@@ -142,6 +143,7 @@ namespace PDFDokumenteAnalysieren
                 catch (Exception ex)
                 {
                     Console.WriteLine("[AUTO] Fehler: " + ex.Message);
+                    Environment.ExitCode = 1;
                 }
                 finally
                 {
