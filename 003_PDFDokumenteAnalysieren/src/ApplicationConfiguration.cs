@@ -1,14 +1,9 @@
 namespace PDFDokumenteAnalysieren
 {
-    using System.Windows.Forms;
-
-    // net48 has no generated ApplicationConfiguration; this does what net48 has of it.
+    // net48 has no generated ApplicationConfiguration. What net48 has of it (visual styles,
+    // text rendering) Main already sets just before the call, so nothing is left to do here.
     internal static class ApplicationConfiguration
     {
-        public static void Initialize()
-        {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-        }
+        public static void Initialize() { }
     }
 }
