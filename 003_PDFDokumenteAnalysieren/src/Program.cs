@@ -13,7 +13,7 @@ namespace PDFDokumenteAnalysieren
     internal class Program
     {
         /// <summary>
-        /// Der Haupteinstiegspunkt f�r die Anwendung.
+        /// Der Haupteinstiegspunkt für die Anwendung.
         /// </summary>
         [STAThread]
         static void Main(string[] args)
@@ -99,7 +99,7 @@ namespace PDFDokumenteAnalysieren
 
 
             // ---------------------------------------------------------
-            // 2. AUTOMODUS PR�FEN (Kommandozeile)
+            // 2. AUTOMODUS PRÜFEN (Kommandozeile)
             // ---------------------------------------------------------
             if (args.Contains("-auto"))
             {
