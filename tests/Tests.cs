@@ -38,7 +38,7 @@ public class Tests
 
     private static string RunPdfXmpMetadaten(params string[] args)
     {
-        var dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_part/src/bin/Debug/net10.0/PdfXmpMetadaten.dll"));
+        var dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../PdfXmpMetadaten/bin/Debug/net10.0/PdfXmpMetadaten.dll"));
         using var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true });
         return process.StandardOutput.ReadToEnd();
     }
