@@ -28,7 +28,7 @@ namespace PDFDokumenteAnalysieren
         {
             Text = "PDF-Dokumente analysieren";
             ClientSize = new System.Drawing.Size(700, 400);
-            Button Add(string text, EventHandler click)
+            Button NewButton(string text, EventHandler click)
             {
                 var button = new Button { Text = text, AutoSize = true };
                 button.Click += click;
@@ -37,14 +37,14 @@ namespace PDFDokumenteAnalysieren
             var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             bar.Controls.AddRange(new Control[]
             {
-                Add("Ordner wählen...", (s, e) =>
+                NewButton("Ordner wählen...", (s, e) =>
                 {
                     using var dlg = new FolderBrowserDialog();
                     if (dlg.ShowDialog(this) == DialogResult.OK) txtFolder.Text = dlg.SelectedPath;
                 }),
                 rbText, rbVision,
-                Add("Analysieren", async (s, e) => await AnalyzeFolderAsync()),
-                Add("Einstellungen", (s, e) => { using var dlg = new frmSettings(); dlg.ShowDialog(this); }),
+                NewButton("Analysieren", async (s, e) => await AnalyzeFolderAsync()),
+                NewButton("Einstellungen", (s, e) => { using var dlg = new frmSettings(); dlg.ShowDialog(this); }),
             });
             Controls.AddRange(new Control[] { txtResult, txtFolder, bar });
         }
